@@ -34,8 +34,10 @@ public sealed class Party : IDisposable
     {
         this.players = players;
         this.local = local;
-        Peers = [.. players.Select((_, index) => new NetworkManager())];
-        foreach (var peer in Peers) _ = peer == Peers[0] ? peer.StartHost() : peer.StartClient();
+        Peers = [.. players.Select(_ => new NetworkManager())];
+        foreach (var peer in Peers)
+            if (peer == Peers[0]) peer.StartHost();
+            else peer.StartClient();
         Replicas = [.. Peers.Select((_, peer) => players.Select((_, player) => Spawn(peer, player, 100 + (ulong)player)).ToArray())];
         manager = new GameObject("Players");
         manager.AddComponent<GameplayPlayerManager>().Identities = [.. Replicas[local]];
