@@ -82,12 +82,14 @@ public sealed class Party : IDisposable
         return identity;
     }
 
-    /// <summary>One frame: the other peers' plug-ins, then the local game's players and stats panel.</summary>
+    /// <summary>One frame: the other peers' plug-ins, then the local game's players, the frame's messages and
+    /// the stats panel.</summary>
     public void Frame(float seconds = 0.5f)
     {
         Time.unscaledTime += seconds;
         for (int peer = 0; peer < Peers.Length; peer++) Plugins[peer]?.Update(Replicas[peer][peer]);
         foreach (var identity in Replicas[local]) identity.Update();
+        NetworkManager.DeliverMessages();
         Shower.Update();
     }
 

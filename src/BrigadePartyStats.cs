@@ -184,13 +184,14 @@ sealed partial class LuckSync(ManualLogSource log)
 
             if (!TryReadLocalLuck(player, out int luck)) return;
             // The host never resends an unchanged value. A client resends it every RetryInterval
-            // (5 s) until the host's echo arrives.
+            // (5 s) until the host's echo of that value arrives.
             if (lastSent == luck && (isHost || acknowledged || now < nextRetry)) return;
 
             var report = new LuckReport(player.NetworkObjectId, luck);
             if (isHost) SaveAndRelay(player.OwnerClientId, report);
             else Send(NetworkManager.ServerClientId, player.OwnerClientId, report, false);
             lastSent = luck;
+            acknowledged = false;
             nextRetry = now + RetryInterval;
         }
         catch (Exception error)
@@ -309,10 +310,10 @@ sealed partial class LuckSync(ManualLogSource log)
             if (clientId == localPlayer!.OwnerClientId)
             {
                 // A relay naming this client is the host echoing our own report back, so it counts
-                // as the acknowledgment. It only counts while the echoed object id matches the
-                // current local player, which keeps an echo from an earlier spawn from stopping
-                // retries.
-                acknowledged |= report.ObjectId == localPlayer.NetworkObjectId;
+                // as the acknowledgment. It only counts while the echoed object id and value match
+                // the current local player and the last value sent, which keeps an echo from an
+                // earlier spawn or value from stopping retries.
+                acknowledged |= report.ObjectId == localPlayer.NetworkObjectId && report.Value == lastSent;
                 return;
             }
             reports[clientId] = report;

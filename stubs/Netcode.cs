@@ -1,7 +1,7 @@
 // Small working replacement for Netcode for GameObjects: the listening NetworkManagers of one process form
-// one session, in which a named message reaches the handler registered under that name on the manager
-// whose LocalClientId it is sent to, at once, or is dropped. Each peer spawns its own replica of every
-// network object.
+// one session, in which a named message waits until DeliverMessages, then reaches the handler registered
+// under that name on the manager whose LocalClientId it was sent to, or is dropped. Each peer spawns its
+// own replica of every network object.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,6 +19,7 @@ namespace Unity.Netcode
     {
         public const ulong ServerClientId = 0;
         static readonly List<NetworkManager> session = [];
+        internal static readonly Queue<Action> inFlight = new();
         static ulong lastClientId;
 
         public ulong LocalClientId { get; private set; }
@@ -48,6 +49,12 @@ namespace Unity.Netcode
             session.Remove(this);
             IsListening = false;
             CustomMessagingManager = null;
+        }
+
+        /// <summary>Delivers the messages sent so far, and those their handlers send, as a frame's network update does.</summary>
+        public static void DeliverMessages()
+        {
+            while (inFlight.TryDequeue(out var deliver)) deliver();
         }
 
         internal static NetworkManager Peer(ulong clientId) => session.FirstOrDefault(peer => peer.LocalClientId == clientId);
@@ -99,8 +106,11 @@ namespace Unity.Netcode
 
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream)
         {
-            if (NetworkManager.Peer(clientId)?.CustomMessagingManager?.handlers.TryGetValue(messageName, out var handler) == true)
-                handler(manager.LocalClientId, new FastBufferReader(messageStream, Allocator.Temp));
+            var (target, sender, reader) = (NetworkManager.Peer(clientId), manager.LocalClientId, new FastBufferReader(messageStream, Allocator.Temp));
+            NetworkManager.inFlight.Enqueue(() =>
+            {
+                if (target?.CustomMessagingManager?.handlers.TryGetValue(messageName, out var handler) == true) handler(sender, reader);
+            });
         }
     }
 

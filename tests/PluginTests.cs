@@ -147,6 +147,13 @@ public class PluginTests
         host!.OnDespawn(party.Replicas[0][0]);
         party.Frame(6);
         Assert.Null(Luck(host, party.Replicas[0][2]));
+
+        // A changed value that the host missed is resent too.
+        host.OnDespawn(party.Replicas[0][0]);
+        party.Replicas[2][2].stats!.characterStats![^1].value = 7;
+        FrameWithout(party, 0);
+        party.Frame(6);
+        Assert.Equal(7, Luck(host, party.Replicas[0][2]));
     }
 
     [Fact]
@@ -193,5 +200,6 @@ public class PluginTests
         var writer = new FastBufferWriter(32, Allocator.Temp);
         foreach (byte value in parts.SelectMany(part => part)) writer.WriteByteSafe(value);
         from.CustomMessagingManager.SendNamedMessage(message, to, writer);
+        NetworkManager.DeliverMessages();
     }
 }
